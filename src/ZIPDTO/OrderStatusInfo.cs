@@ -1,0 +1,12 @@
+namespace FendaRix.ZIPDTO
+{
+    /// <summary>
+    /// Found in VoidInfo.cs, but used for status lookups as well as cancels.
+    /// </summary>
+    public class OrderStatusInfo
+    {
+        public string OrderNumber { get; set; }
+        public string StoreCode { get; set; }
+        public string ApiToken { get; set; }
+    }
+}
