@@ -305,9 +305,9 @@ namespace FendaRix
             string dbPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + _dbFileName;
             if (!File.Exists(dbPath)) File.Create(dbPath).Close();
             var contents = File.ReadAllLines(dbPath).ToList();
-            // This is a substring test, so invoice "12" counts as present when an entry for "123"
-            // exists, and then no new mapping is saved.
-            if (!contents.Any(o=>o.Contains($"|{invoiceNumber}")))
+            // The whole invoice number after the '|' must match, so invoice "12" is still saved
+            // when an entry for "123" exists.
+            if (!contents.Any(o=>o.EndsWith($"|{invoiceNumber}")))
             {
                 contents.Add($"{zipId}|{invoiceNumber}");
 

@@ -37,6 +37,19 @@ namespace FendaRix.RGSDTO
         public List<PurchaseOrderLine> lines { get; set; }
     }
 
+    public class DeliveryAddress
+    {
+        public string address1 { get; set; }
+        public string address2 { get; set; }
+        public string address3 { get; set; }
+        public string address4 { get; set; }
+        public string address5 { get; set; }
+        public string address6 { get; set; }
+        public string address7 { get; set; }
+        public string postcode { get; set; }
+        public string phone { get; set; }
+    }
+
     /// <summary>
     /// quantity is a string, so its format is whatever the caller provides.
     /// </summary>

@@ -10,7 +10,7 @@ namespace FendaRix.ZIPDTO
             public string value { get; set; }
         }
 
-        public class ZipOrder
+        public partial class ZipOrder
         {
             /// <summary>
             /// The integer id is used in polling URLs and stored in the local file.
@@ -101,7 +101,7 @@ namespace FendaRix.ZIPDTO
             public float Rate { get; set; }
         }
 
-        public class OrderInfo
+        public partial class OrderInfo
         {
             public string ApiToken { get; set; }
             public string CustomerCode { get; set; }

@@ -6,7 +6,7 @@ namespace FendaRix.ZIPNZDTO
     /// <summary>
     /// Every amount and quantity arrives as a string and is parsed with the current culture.
     /// </summary>
-    public class CreatePurchaseRequestInfo
+    public partial class CreatePurchaseRequestInfo
     {
         public string ApiUserId{get;set;}
         public string ApiUserPassword { get; set; }
@@ -84,7 +84,7 @@ namespace FendaRix.ZIPNZDTO
         public string OrderId { get; set; }
     }
 
-    public class PollOrder
+    public partial class PollOrder
     {
         public string orderStatus { get; set; }
     }
