@@ -256,9 +256,12 @@ namespace FendaRix
 
                 //  Send the post
                 WebResponse response = request.GetResponse();
+                response.Close();
             }
             catch (Exception)
             {
+                // A refused or failed upload reaches ProcessPo, which returns it as "01...".
+                throw;
             }
         }
     }

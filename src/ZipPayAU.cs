@@ -146,9 +146,9 @@ namespace FendaRix
                     };
 
                     string voidJson = new JavaScriptSerializer().Serialize(voidOrderRequest);
-                    // If this void call throws, the exception leaves the catch block and the
-                    // caller gets that exception rather than the error string.
-                    VoidPurchaseRequest(voidJson);
+                    // A failed void is ignored, so the caller still gets the error string rather
+                    // than the void's exception.
+                    try { VoidPurchaseRequest(voidJson); } catch (Exception) { }
                 }
 
                 return $"An error has occured when creating the purchase request : {e.Message}";
@@ -349,7 +349,9 @@ namespace FendaRix
 
             WebResponse response = request.GetResponse();
             StreamReader reader = new StreamReader(response.GetResponseStream());
-            return reader.ReadToEnd();
+            var responseText = reader.ReadToEnd();
+            response.Close();
+            return responseText;
         }
 
         private string SendPurchaseRequestToAPI(string jsonPurchaseRequest)
@@ -391,7 +393,9 @@ namespace FendaRix
             request.Method = "GET";
             WebResponse response = request.GetResponse();
             StreamReader reader = new StreamReader(response.GetResponseStream());
-            return reader.ReadToEnd();
+            var responseText = reader.ReadToEnd();
+            response.Close();
+            return responseText;
         }
         private string VoidPurchaseRequest(string jsonVoidRequest)
         {
@@ -412,7 +416,9 @@ namespace FendaRix
 
             WebResponse response = request.GetResponse();
             StreamReader reader = new StreamReader(response.GetResponseStream());
-            return reader.ReadToEnd();
+            var responseText = reader.ReadToEnd();
+            response.Close();
+            return responseText;
         }
 
         private void SaveZipIdAgainstInvoiceNumber(string invoiceNumber, int zipId)
@@ -443,13 +449,13 @@ namespace FendaRix
 
             if (contents.Count > 0)
             {
-                foreach (var content in contents)
+                foreach (var content in Enumerable.Reverse(contents))
                 {
                     string curZipId = content.Split('|')[0];
                     // A line without '|' throws here, which fails the whole lookup.
                     string curInvoiceNumber = content.Split('|')[1];
-                    // Scans from the oldest entry, so when an invoice number appears twice, the
-                    // first saved id wins.
+                    // Scans from the newest entry, so when an invoice number appears twice, as
+                    // after a voided attempt and a retry, the last saved id wins.
                     if (curInvoiceNumber == invoiceNumber)
                     {
                         return int.Parse(curZipId);

@@ -95,16 +95,21 @@ namespace FendaRix
                 {
                     Thread.Sleep(_pollFrequency);
                     curTime += _pollFrequency;
-                    var pollResponse = DoGetRequest(endpointPolling, accessToken);
-                    PollOrder pollOrder = new JavaScriptSerializer().Deserialize<PollOrder>(pollResponse);
-                    // A null poll result keeps the last status, so a run of empty replies ends in
-                    // a timeout and a void.
-                    if (pollOrder != null) status = pollOrder.orderStatus;
+                    // A failed poll or a null poll result keeps the last status, so a run of them
+                    // ends in a timeout and a void.
+                    try
+                    {
+                        var pollResponse = DoGetRequest(endpointPolling, accessToken);
+                        PollOrder pollOrder = new JavaScriptSerializer().Deserialize<PollOrder>(pollResponse);
+                        if (pollOrder != null) status = pollOrder.orderStatus;
+                    }
+                    catch (Exception) { } //ignored
                 }
 
 
                 if (status != "Approved")
                 {
+                    bool voided = false;
                     try
                     {
                         VoidPurchaseRequestInfo voidPurchaseRequestInfo = new VoidPurchaseRequestInfo()
@@ -117,13 +122,14 @@ namespace FendaRix
                         };
                         // The void looks the order up by invoice number in the local file, so it
                         // has to run before the mapping is deleted below.
-                        VoidPurchaseRequest(new JavaScriptSerializer().Serialize(voidPurchaseRequestInfo), test);
+                        voided = !VoidPurchaseRequest(new JavaScriptSerializer().Serialize(voidPurchaseRequestInfo), test)
+                            .StartsWith("An error has occured when processing the void request");
                     }
                     catch (Exception) { } //ignored
 
-                    // The mapping is removed so the same invoice number can be saved again on a
-                    // retry; a second save is skipped while an entry for it already exists.
-                    DeleteZipIdInvoiceNumberPair(orderPurchaseRequestInfo.OrderNumber, zipOrderId);
+                    // The mapping is removed only once the order is cancelled; after a failed void
+                    // it stays, so the order can still be voided by invoice number.
+                    if (voided) DeleteZipIdInvoiceNumberPair(orderPurchaseRequestInfo.OrderNumber, zipOrderId);
 
                     throw new Exception($"Customer did not approve the transaction");
                 }
@@ -305,19 +311,18 @@ namespace FendaRix
             string dbPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + _dbFileName;
             if (!File.Exists(dbPath)) File.Create(dbPath).Close();
             var contents = File.ReadAllLines(dbPath).ToList();
-            // The whole invoice number after the '|' must match, so invoice "12" is still saved
-            // when an entry for "123" exists.
-            if (!contents.Any(o=>o.EndsWith($"|{invoiceNumber}")))
+            // An entry from an earlier attempt at the same invoice number is replaced, so the
+            // lookup finds the newest order. The whole invoice number after the '|' must match,
+            // so an entry for "123" is kept when invoice "12" is saved.
+            contents.RemoveAll(o => o.Split('|')[1] == invoiceNumber);
+            contents.Add($"{zipId}|{invoiceNumber}");
+
+            if (contents.Count > 100) //keep only the last 100 invoices for comparison. 
             {
-                contents.Add($"{zipId}|{invoiceNumber}");
-
-                if (contents.Count > 100) //keep only the last 100 invoices for comparison. 
-                {
-                    contents.RemoveAt(0);
-                }
-
-                File.WriteAllLines(dbPath, contents);
+                contents.RemoveAt(0);
             }
+
+            File.WriteAllLines(dbPath, contents);
 
         }
 

@@ -29,9 +29,6 @@ namespace FendaRix.Stubs
         public static void Install(string address)
         {
             Route route = new Route(address);
-            // Mono keeps a connection taken until its response is closed, and some of the classes
-            // only read theirs, so the server's connections are not limited to the default two.
-            ServicePointManager.FindServicePoint(new Uri(address)).ConnectionLimit = int.MaxValue;
             var hosts = typeof(Lorneren).Assembly.GetTypes()
                 .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .Where(f => f.IsLiteral && f.FieldType == typeof(string))

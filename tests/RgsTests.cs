@@ -86,5 +86,25 @@ namespace FendaRix.Tests
             Assert.Equal("ACC300", order.debtor);
             Assert.Empty(order.lines);
         }
+
+        [Fact]
+        public void ProcessPoReportsAnUploadTheApiRefuses()
+        {
+            string ordNum = ProviderFixture.Run + "PO4";
+
+            Assert.Equal("01An error has occured : The remote server returned an error: (401) Unauthorized.",
+                new RGS().ProcessPo(ordNum, Tables(ordNum, "ACC100\r\n\r\nrgspass"), "Demo Application", "RGSPOEDI"));
+        }
+
+        [Fact]
+        public void ProcessPoUploadsOneOrderAfterAnother()
+        {
+            for (int i = 5; i < 8; i++)
+            {
+                string ordNum = ProviderFixture.Run + "PO" + i;
+                Assert.Equal($"00The Purchase Order #{ordNum} was uploaded successfuly",
+                    new RGS().ProcessPo(ordNum, Tables(ordNum, "ACC100\r\nrgsuser\r\nrgspass"), "Demo Application", "RGSPOEDI"));
+            }
+        }
     }
 }

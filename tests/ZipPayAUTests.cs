@@ -79,6 +79,16 @@ namespace FendaRix.Tests
         }
 
         [Fact]
+        public void GetPurchaseStatusAfterADeclinedAttemptFindsTheRetry()
+        {
+            string invoice = ProviderFixture.Run + "AU6";
+            new ZipPayAU().CreatePurchaseRequest(OrderJson(invoice, "1500.00"), true);
+            Purchase(invoice);
+
+            Assert.Equal("approved", new ZipPayAU().GetPurchaseStatusWithInvoiceNumber("key", "S1", invoice, true));
+        }
+
+        [Fact]
         public void GetPurchaseStatusOfAnInvoiceNeverSavedIsNotFound()
         {
             string result = new ZipPayAU().GetPurchaseStatusWithInvoiceNumber("key", "S1", "never-saved", true);

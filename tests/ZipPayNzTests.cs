@@ -98,5 +98,17 @@ namespace FendaRix.Tests
 
             Assert.Equal(invoice, order["merchantReference"]);
         }
+
+        [Fact]
+        public void VoidPurchaseRequestAfterASecondPurchaseCancelsTheNewerOrder()
+        {
+            string invoice = ProviderFixture.Run + "NZ6";
+            Purchase(invoice);
+            string newer = Purchase(invoice).Substring("Transaction Approved :".Length);
+
+            var order = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Void(invoice));
+
+            Assert.Equal(newer, order["orderId"]);
+        }
     }
 }
