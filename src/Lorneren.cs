@@ -51,13 +51,13 @@ namespace FendaRix
 
                 var httpRes = (HttpWebResponse)httpReq.GetResponse();
 
-                string fakeResponse = string.Empty;
+                string responseText = string.Empty;
 
                 using (var streamReader = new StreamReader(httpRes.GetResponseStream()))
                 {
-                    fakeResponse = streamReader.ReadToEnd();
+                    responseText = streamReader.ReadToEnd();
                 }
-                return fakeResponse;
+                return responseText;
             }
             catch (Exception ex)
             {

@@ -32,24 +32,24 @@ namespace FendaRix
                 string gatewayName = GetLatestGateway();
 
                 Type gwType = Type.GetTypeFromProgID(gatewayName);
-                dynamic Ibsgw = Activator.CreateInstance(gwType);
+                dynamic ibsgw = Activator.CreateInstance(gwType);
 
-                Ibsgw.setpath(dataFolder);
+                ibsgw.setpath(dataFolder);
 
-                dynamic gwResult = Ibsgw.login(company);
+                dynamic gwResult = ibsgw.login(company);
 
                 // A login result of zero or less means failure. The gateway's last error text is
                 // passed into the message.
                 if ((gwResult <= 0))
                 {
-                    throw new Exception(string.Format("Unable to log in to Infusion - {0}", Ibsgw.LASTERRORMESSAGE));
+                    throw new Exception(string.Format("Unable to log in to Infusion - {0}", ibsgw.LASTERRORMESSAGE));
                 }
 
                 //GET AUTHENTIFICATION INFO
-                AuthentificationInfo authInfo = GetAuthentificationInfo(Ibsgw, code);
+                AuthentificationInfo authInfo = GetAuthentificationInfo(ibsgw, code);
 
                 // The account line from the login record is sent as the order's debtor.
-                PurchaseOrder purchaseOrder = GetPoFromInfusion(ordNum, authInfo.Account, Ibsgw);
+                PurchaseOrder purchaseOrder = GetPoFromInfusion(ordNum, authInfo.Account, ibsgw);
 
                 SendPoToApi(purchaseOrder, authInfo);
 

@@ -18,20 +18,20 @@ namespace FendaRix
     [ClassInterface(ClassInterfaceType.None)]
     public class ZipPayAU : IComZipPayInterface
     {
-        #region Contants
+        #region Constants
         private const string _apiTestUrl = "https://merchantapi.sandbox.zipmoney.com.au/v1/";
         private const string _apiProdUrl = "https://merchantapi.zipmoney.com.au/v1/";
         private const string _createPurchaseRequestEndpoint = "purchaserequests";
         private const string _pollPurchaseRequestEndpoint = "purchaserequests/";
         private const string _voidPurchaseRequestEndpoint = "purchaserequests/void";
-        private const string _createRefundeRequestEndpoint = "purchaserequests/{0}/refund";
+        private const string _createRefundRequestEndpoint = "purchaserequests/{0}/refund";
         private const string _voidRefundRequestEndpoint = "purchaserequests/{0}/refund/void";
         private const string _partner = "Velvelio";
         private const string _dbFileName = "zipinfo.txt";
         private const int _pollFrequency = 5000;
-        #endregion Contants
+        #endregion Constants
 
-        #region Properties
+        #region Fields
         private int _purchaseId = 0;
         private bool _test = true; //set to false for live
         private string _apiKey = string.Empty;
@@ -41,7 +41,7 @@ namespace FendaRix
         private string _orderNumber = string.Empty;
         private string _refundRef = string.Empty;
         private float _amount = 0;
-        #endregion Properties
+        #endregion Fields
 
         #region Public Interface Methods
         /// <summary>
@@ -307,9 +307,9 @@ namespace FendaRix
         {
             // Basic auth uses the API key as the user name and an empty password, which is the
             // "key:" form before Base64.
-            byte[] Header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
-            string encodedHeader = $"Basic {Convert.ToBase64String(Header)}";
-            string endpoint = (_test? _apiTestUrl : _apiProdUrl) + string.Format(_createRefundeRequestEndpoint, _orderNumber);
+            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
+            string endpoint = (_test? _apiTestUrl : _apiProdUrl) + string.Format(_createRefundRequestEndpoint, _orderNumber);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
             request.KeepAlive = true;
             request.PreAuthenticate = true;
@@ -331,8 +331,8 @@ namespace FendaRix
         }
         private string VoidRefundRequest(string jsonVoidRefundRequest)
         {
-            byte[] Header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
-            string encodedHeader = $"Basic {Convert.ToBase64String(Header)}";
+            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             string endpoint = (_test ? _apiTestUrl : _apiProdUrl) + string.Format(_voidRefundRequestEndpoint, _orderNumber);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
             request.PreAuthenticate = true;
@@ -356,8 +356,8 @@ namespace FendaRix
 
         private string SendPurchaseRequestToAPI(string jsonPurchaseRequest)
         {
-            byte[] Header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
-            string encodedHeader = $"Basic {Convert.ToBase64String(Header)}";
+            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             string endpoint = (_test? _apiTestUrl : _apiProdUrl) + _createPurchaseRequestEndpoint;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
             request.KeepAlive = true;
@@ -381,8 +381,8 @@ namespace FendaRix
         private string PollPurchaseRequest()
         {
 
-            byte[] Header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
-            string encodedHeader = $"Basic {Convert.ToBase64String(Header)}";
+            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             // The purchase id is appended straight to the path, so _purchaseId must be set before
             // this call.
             string endpoint = $"{(_test ? _apiTestUrl : _apiProdUrl)}{_pollPurchaseRequestEndpoint}{_purchaseId}";
@@ -399,8 +399,8 @@ namespace FendaRix
         }
         private string VoidPurchaseRequest(string jsonVoidRequest)
         {
-            byte[] Header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
-            string encodedHeader = $"Basic {Convert.ToBase64String(Header)}";
+            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             string endpoint =(_test ? _apiTestUrl : _apiProdUrl) + _voidPurchaseRequestEndpoint;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
             request.PreAuthenticate = true;
