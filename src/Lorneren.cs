@@ -28,7 +28,7 @@ namespace FendaRix
             {
                 // The credentials are sent as Basic auth, encoded as Base64 of "user:password" in
                 // UTF-8.
-                byte[] cred = UTF8Encoding.UTF8.GetBytes(string.Format("{0}:{1}", userName, password));
+                byte[] cred = Encoding.UTF8.GetBytes(string.Format("{0}:{1}", userName, password));
                 string authHeader = string.Format("Basic {0}", Convert.ToBase64String(cred));
 
                 string url = test ? apiUrlTest : apiUrlProd;

@@ -40,7 +40,7 @@ namespace FendaRix
 
                 // A login result of zero or less means failure. The gateway's last error text is
                 // passed into the message.
-                if ((gwResult <= 0))
+                if (gwResult <= 0)
                 {
                     throw new Exception(string.Format("Unable to log in to Infusion - {0}", ibsgw.LASTERRORMESSAGE));
                 }

@@ -127,7 +127,7 @@ namespace FendaRix
                 // is treated as a decline and goes to the void path in the catch block.
                 if (zipOrderResponse.status.ToLower() != "approved")
                 {
-                    throw new Exception($"Customer did not approve the transaction");
+                    throw new Exception("Customer did not approve the transaction");
                 }
 
                 return $"Transaction Approved :{zipOrderResponse.id}";
@@ -194,7 +194,7 @@ namespace FendaRix
                 };
 
                 string jsonRefundRequest = new JavaScriptSerializer().Serialize(refundOrderWrapper);
-                string refundResponse = SendRefundRequestToAPI(jsonRefundRequest);
+                SendRefundRequestToAPI(jsonRefundRequest);
                 return "Refund Approved";
             }
             catch (Exception e)
@@ -291,7 +291,7 @@ namespace FendaRix
                 string voidJson = new JavaScriptSerializer().Serialize(voidOrderRequest);
                 VoidPurchaseRequest(voidJson);
 
-                return $"Purchase request voided successfully";
+                return "Purchase request voided successfully";
             }
             catch (Exception e)
             {

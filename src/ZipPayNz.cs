@@ -131,7 +131,7 @@ namespace FendaRix
                     // it stays, so the order can still be voided by invoice number.
                     if (voided) DeleteZipIdInvoiceNumberPair(orderPurchaseRequestInfo.OrderNumber, zipOrderId);
 
-                    throw new Exception($"Customer did not approve the transaction");
+                    throw new Exception("Customer did not approve the transaction");
                 }
 
                 return $"Transaction Approved :{zipOrderId}";
