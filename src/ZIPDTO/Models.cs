@@ -59,7 +59,7 @@ namespace FendaRix.ZIPDTO
         }
 
         /// <summary>
-        /// customer is never set in the code shown, so it serializes as null.
+        /// customer is never set, so it serializes as null.
         /// </summary>
         public class OrderWrapper
         {

@@ -1,7 +1,7 @@
 namespace FendaRix.ZIPDTO
 {
     /// <summary>
-    /// Found in VoidInfo.cs, but used for status lookups as well as cancels.
+    /// Meant for status lookups as well as cancels.
     /// </summary>
     public class OrderStatusInfo
     {

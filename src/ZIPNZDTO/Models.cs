@@ -90,7 +90,7 @@ namespace FendaRix.ZIPNZDTO
     }
 
     /// <summary>
-    /// Only cancelOrderId and operator are set in the code shown; refCode is left null.
+    /// Only cancelOrderId and operator are set; refCode is left null.
     /// </summary>
     public class VoidOrder
     {
