@@ -233,7 +233,7 @@ namespace FendaRix
             try
             {
                 //GET AUTHENTIFICATION HEADER
-                byte[] accountBytes = System.Text.Encoding.UTF8.GetBytes(string.Format("{0}:{1}", authInfo.UserName, authInfo.Password));
+                byte[] accountBytes = Encoding.UTF8.GetBytes(string.Format("{0}:{1}", authInfo.UserName, authInfo.Password));
                 string requestBody = new JavaScriptSerializer().Serialize(purchaseOrder);
                 string auth = string.Format("Basic {0}", Convert.ToBase64String(accountBytes));
 

@@ -307,7 +307,7 @@ namespace FendaRix
         {
             // Basic auth uses the API key as the user name and an empty password, which is the
             // "key:" form before Base64.
-            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            byte[] header = Encoding.UTF8.GetBytes($"{_apiKey}:");
             string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             string endpoint = (_test? _apiTestUrl : _apiProdUrl) + string.Format(_createRefundRequestEndpoint, _orderNumber);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
@@ -331,7 +331,7 @@ namespace FendaRix
         }
         private string VoidRefundRequest(string jsonVoidRefundRequest)
         {
-            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            byte[] header = Encoding.UTF8.GetBytes($"{_apiKey}:");
             string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             string endpoint = (_test ? _apiTestUrl : _apiProdUrl) + string.Format(_voidRefundRequestEndpoint, _orderNumber);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
@@ -356,7 +356,7 @@ namespace FendaRix
 
         private string SendPurchaseRequestToAPI(string jsonPurchaseRequest)
         {
-            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            byte[] header = Encoding.UTF8.GetBytes($"{_apiKey}:");
             string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             string endpoint = (_test? _apiTestUrl : _apiProdUrl) + _createPurchaseRequestEndpoint;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
@@ -381,7 +381,7 @@ namespace FendaRix
         private string PollPurchaseRequest()
         {
 
-            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            byte[] header = Encoding.UTF8.GetBytes($"{_apiKey}:");
             string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             // The purchase id is appended straight to the path, so _purchaseId must be set before
             // this call.
@@ -399,7 +399,7 @@ namespace FendaRix
         }
         private string VoidPurchaseRequest(string jsonVoidRequest)
         {
-            byte[] header = System.Text.Encoding.UTF8.GetBytes($"{_apiKey}:");
+            byte[] header = Encoding.UTF8.GetBytes($"{_apiKey}:");
             string encodedHeader = $"Basic {Convert.ToBase64String(header)}";
             string endpoint =(_test ? _apiTestUrl : _apiProdUrl) + _voidPurchaseRequestEndpoint;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
