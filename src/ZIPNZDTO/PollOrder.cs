@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace FendaRix.ZIPNZDTO
 {
     /// <summary>
-    /// Caller-side input for the pay-later provider's second country; it carries credentials in
+    /// Caller-side input for the NZ purchase; it carries credentials in
     /// plain string properties.
     /// </summary>
     public partial class CreatePurchaseRequestInfo
